@@ -196,12 +196,13 @@ namespace pdf6in
             deleteFileOnPattern(ImagesFolder, "*.jpg");
 
             //Упаковываем обратно в pdf
-            string[] jpgFiles = Directory.GetFiles(ImagesFolder);
+            string[] jpgFiles = Directory.GetFiles(ImagesFolder).OrderBy(file => file,
+                StringComparer.Ordinal).ToArray();
 
             PdfDocument document = new PdfDocument();
 
-            // After the JPEGs are deleted, every file still in the folder becomes one page, in the
-            // order Directory.GetFiles returns them.
+            // After the JPEGs are deleted, every file still in the folder becomes one page, in
+            // ordinal name order, which is page order.
             foreach (var jpgPath in jpgFiles)
             {
                 PdfPage page = document.AddPage();
