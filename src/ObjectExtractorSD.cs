@@ -74,7 +74,7 @@ namespace pdf6in
             }
         }
 
-        // Яркость пикселя ARGB по формуле яркости (0..255)
+        // Тёмный ли пиксель ARGB: яркость (0..255) ниже порога
         private static bool IsDark(int argb)
         {
             int r = (argb >> 16) & 0xFF;
