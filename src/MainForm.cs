@@ -166,9 +166,9 @@ namespace pdf6in
         // Метод для обработки нажатия кнопки "Convert"
         private async void btnConvert_Click(object sender, EventArgs e)
         {
-            // A missing input file makes Convert do nothing, with no message and no change to the
-            // buttons.
-            if (!File.Exists(tbInFile.Text)) return;
+            // A missing input file or an empty output path makes Convert do nothing, with no
+            // message and no change to the buttons.
+            if (!File.Exists(tbInFile.Text) || tbOutFile.Text == "") return;
 
             // Выключить кнопки выбора файлов
             btnSelectInputFile.Enabled = false;

@@ -17,18 +17,19 @@ namespace pdf6in.Tests
         private const string ImagesFolder = "Images";
 
         [Fact]
-        public void Convert_WithMissingInputFile_DoesNothing()
+        public void Convert_WithMissingInputOrOutputFile_DoesNothing()
         {
             string outFile = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
-            MainForm form = ShowForm(outFile + ".missing.pdf", outFile);
+            foreach (MainForm form in new[] { ShowForm(outFile + ".missing.pdf", outFile), ShowForm(MakePdf(1), "") })
+            {
+                Click(form, "btnConvert");
+                Application.DoEvents();
 
-            Click(form, "btnConvert");
-            Application.DoEvents();
-
-            Assert.False(Directory.Exists(ImagesFolder));
-            Assert.False(File.Exists(outFile));
-            AssertButtons(form, true, false, false, false);
-            form.Close();
+                Assert.False(Directory.Exists(ImagesFolder));
+                Assert.False(File.Exists(outFile));
+                AssertButtons(form, true, false, false, false);
+                form.Close();
+            }
         }
 
         [Fact]
