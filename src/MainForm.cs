@@ -76,8 +76,8 @@ namespace pdf6in
             btnCancel.Enabled = Cancel;
         }
 
-        // Метод для начала процесса обработки файлов
-        private async Task StartProcess(string ImagesFolder)
+        // Метод для начала процесса обработки файлов: true, если обработаны все файлы
+        private async Task<bool> StartProcess(string ImagesFolder)
         {
             // Progress<T> captures the UI synchronization context at construction, so the callback
             // runs on the UI thread and may touch pbMain.
@@ -96,9 +96,17 @@ namespace pdf6in
             // Task.Run keeps Parallel.ForEach off the UI thread so Pause, Resume and Cancel can
             // still be clicked. Parallel.ForEach does not keep list order, so the sort only
             // affects scheduling order.
-            Task processingTask = Task.Run(() => ProcessFiles(sortedFilesAscending,
+            Task<bool> processingTask = Task.Run(() => ProcessFiles(sortedFilesAscending,
                 maxParallelism, _cancellationTokenSource.Token, progress));
-            await processingTask;
+            try
+            {
+                await processingTask;
+            }
+            catch (Exception ex)
+            {
+                // Показываем ошибку обработки пользователю
+                MessageBox.Show(ex.GetBaseException().Message);
+            }
             if (!processingTask.IsCompleted)
             {
                 _cancellationTokenSource.Cancel(); // Отменяем задачу
@@ -111,14 +119,14 @@ namespace pdf6in
             _cancellationTokenSource = new CancellationTokenSource();
             _pauseEvent = new ManualResetEventSlim(true);
             _isPaused = false;
+            return processingTask.Status == TaskStatus.RanToCompletion && processingTask.Result;
         }
 
-        // Метод для обработки файлов
-        private static void ProcessFiles(List<FileInfo> files, int maxParallelism,
+        // Метод для обработки файлов: true, если обработаны все файлы
+        private static bool ProcessFiles(List<FileInfo> files, int maxParallelism,
             CancellationToken cancellationToken, IProgress<int> progress)
         {
-            // Every exception is swallowed here, so StartProcess always returns normally and
-            // btnConvert_Click goes on to packing the PDF.
+            // Отмена даёт false, прочие ошибки уходят в StartProcess
             try
             {
                 int currentIndex = 0;
@@ -151,15 +159,14 @@ namespace pdf6in
                         _pauseEvent.Wait(cancellationToken);
                     currentIndex++;
                 });
-                // Reached only when every file has finished. A cancel or failure goes to the catch
-                // blocks, so the bar never shows 100 in that case.
+                // Reached only when every file has finished. A cancel goes to the catch block and a
+                // failure leaves the method, so the bar never shows 100 in that case.
                 progress.Report(100);
+                return true;
             }
             catch (OperationCanceledException)
             {
-            }
-            catch (Exception)
-            {
+                return false;
             }
         }
 
@@ -186,7 +193,7 @@ namespace pdf6in
             SetButtonStatus(false, true, false, true);
 
             // Обрабатываем изображения, удаляем незначительные объекты
-            await StartProcess(ImagesFolder);
+            bool completed = await StartProcess(ImagesFolder);
 
             // Сбросить ProgressBar и выключить кнопки
             pbMain.Value = 0;
@@ -195,9 +202,9 @@ namespace pdf6in
             // Удаляем все jpg из ImagesFolder
             deleteFileOnPattern(ImagesFolder, "*.jpg");
 
-            //Упаковываем обратно в pdf
-            string[] jpgFiles = Directory.GetFiles(ImagesFolder).OrderBy(file => file,
-                StringComparer.Ordinal).ToArray();
+            //Упаковываем обратно в pdf; после отмены или ошибки страниц нет и файл не пишется
+            string[] jpgFiles = completed ? Directory.GetFiles(ImagesFolder).OrderBy(file => file,
+                StringComparer.Ordinal).ToArray() : new string[0];
 
             PdfDocument document = new PdfDocument();
 
@@ -219,7 +226,8 @@ namespace pdf6in
             }
 
             string outputPath = tbOutFile.Text;
-            document.Save(outputPath);
+            if (completed)
+                document.Save(outputPath);
 
             // Удаляем все png из ImagesFolder
             deleteFileOnPattern(ImagesFolder, "*.png");

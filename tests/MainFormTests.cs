@@ -72,9 +72,10 @@ namespace pdf6in.Tests
         }
 
         [Fact]
-        public void Cancel_KeepsOnlyFinishedPages()
+        public void Cancel_LeavesOutputFileAsItWas()
         {
             string inFile = MakePdf(24);
+            File.WriteAllText(inFile + ".out.pdf", "old");
             MainForm form = ShowForm(inFile, inFile + ".out.pdf");
 
             Click(form, "btnConvert");
@@ -82,8 +83,38 @@ namespace pdf6in.Tests
             Click(form, "btnCancel");
             PumpUntil(() => form.Controls["btnConvert"].Enabled);
 
-            int pages = PageWidthsInOrder(inFile + ".out.pdf");
-            Assert.InRange(pages, 1, 23);
+            Assert.Equal("old", File.ReadAllText(inFile + ".out.pdf"));
+            Assert.False(Directory.Exists(ImagesFolder));
+            form.Close();
+        }
+
+        [Fact]
+        public void PageError_IsShownAndOutputFileIsNotWritten()
+        {
+            string inFile = MakePdf(3);
+            // Пустой JPEG, оставшийся от прерванного прошлого запуска
+            Directory.CreateDirectory(ImagesFolder);
+            File.WriteAllBytes(Path.Combine(ImagesFolder, "00004.jpg"), new byte[0]);
+            MainForm form = ShowForm(inFile, inFile + ".out.pdf");
+            // Закрываем окно с ошибкой, как только оно появится
+            int messages = 0;
+            System.Windows.Forms.Timer closer = new System.Windows.Forms.Timer { Interval = 100 };
+            closer.Tick += (sender, e) =>
+            {
+                foreach (Form message in Application.OpenForms.Cast<Form>().Where(open => !(open is MainForm)).ToArray())
+                {
+                    messages++;
+                    message.Close();
+                }
+            };
+            closer.Start();
+
+            Click(form, "btnConvert");
+            PumpUntil(() => form.Controls["btnConvert"].Enabled);
+            closer.Stop();
+
+            Assert.Equal(1, messages);
+            Assert.False(File.Exists(inFile + ".out.pdf"));
             Assert.False(Directory.Exists(ImagesFolder));
             form.Close();
         }
