@@ -157,7 +157,7 @@ namespace pdf6in
                     cancellationToken.ThrowIfCancellationRequested();
                     if (_isPaused)
                         _pauseEvent.Wait(cancellationToken);
-                    currentIndex++;
+                    Interlocked.Increment(ref currentIndex);
                 });
                 // Reached only when every file has finished. A cancel goes to the catch block and a
                 // failure leaves the method, so the bar never shows 100 in that case.
