@@ -187,13 +187,23 @@ namespace pdf6in
             // Обрабатываем входящий пдф на изображения jpg
             string ImagesFolder = "Images";
             // Rendering runs synchronously on the UI thread, with all buttons disabled.
-            PdfToJpegs(ImagesFolder);
+            // Повреждённый PDF: показываем ошибку и дальше не обрабатываем
+            bool rendered = true;
+            try
+            {
+                PdfToJpegs(ImagesFolder);
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show(ex.Message);
+                rendered = false;
+            }
 
             // Включить паузу и отмену
             SetButtonStatus(false, true, false, true);
 
             // Обрабатываем изображения, удаляем незначительные объекты
-            bool completed = await StartProcess(ImagesFolder);
+            bool completed = rendered && await StartProcess(ImagesFolder);
 
             // Сбросить ProgressBar и выключить кнопки
             pbMain.Value = 0;

@@ -89,14 +89,13 @@ namespace pdf6in.Tests
         }
 
         [Fact]
-        public void PageError_IsShownAndOutputFileIsNotWritten()
+        public void BrokenInputOrPageError_IsShownAndOutputFileIsNotWritten()
         {
             string inFile = MakePdf(3);
-            // Пустой JPEG, оставшийся от прерванного прошлого запуска
-            Directory.CreateDirectory(ImagesFolder);
-            File.WriteAllBytes(Path.Combine(ImagesFolder, "00004.jpg"), new byte[0]);
-            MainForm form = ShowForm(inFile, inFile + ".out.pdf");
-            // Закрываем окно с ошибкой, как только оно появится
+            // Обрезанный PDF, как после прерванной загрузки
+            File.WriteAllBytes(inFile + ".broken.pdf", File.ReadAllBytes(inFile).Take(300).ToArray());
+            MainForm form = ShowForm(inFile + ".broken.pdf", inFile + ".out.pdf");
+            // Закрываем окна с ошибкой, как только они появятся
             int messages = 0;
             System.Windows.Forms.Timer closer = new System.Windows.Forms.Timer { Interval = 100 };
             closer.Tick += (sender, e) =>
@@ -111,9 +110,16 @@ namespace pdf6in.Tests
 
             Click(form, "btnConvert");
             PumpUntil(() => form.Controls["btnConvert"].Enabled);
+            Assert.False(Directory.Exists(ImagesFolder));
+            // Пустой JPEG, оставшийся от прерванного прошлого запуска
+            Directory.CreateDirectory(ImagesFolder);
+            File.WriteAllBytes(Path.Combine(ImagesFolder, "00004.jpg"), new byte[0]);
+            form.Controls["tbInFile"].Text = inFile;
+            Click(form, "btnConvert");
+            PumpUntil(() => form.Controls["btnConvert"].Enabled);
             closer.Stop();
 
-            Assert.Equal(1, messages);
+            Assert.Equal(2, messages);
             Assert.False(File.Exists(inFile + ".out.pdf"));
             Assert.False(Directory.Exists(ImagesFolder));
             form.Close();
