@@ -255,7 +255,7 @@ namespace pdf6in
 
 
         // Метод для конвертации PDF в изображения
-        public static void ConvertAllPdfPagesToPng(string pdfFilePath, string outputDirectory)
+        public static void ConvertAllPdfPagesToJpeg(string pdfFilePath, string outputDirectory)
         {
             if (!File.Exists(pdfFilePath))
             {
@@ -308,7 +308,7 @@ namespace pdf6in
             string inFilePath = tbInFile.Text;
             string outDirectory = ImagesFolder;
 
-            ConvertAllPdfPagesToPng(inFilePath, outDirectory);
+            ConvertAllPdfPagesToJpeg(inFilePath, outDirectory);
         }
 
         // Метод для паузы процесса
