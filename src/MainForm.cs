@@ -213,18 +213,18 @@ namespace pdf6in
             deleteFileOnPattern(ImagesFolder, "*.jpg");
 
             //Упаковываем обратно в pdf; после отмены или ошибки страниц нет и файл не пишется
-            string[] jpgFiles = completed ? Directory.GetFiles(ImagesFolder).OrderBy(file => file,
+            string[] pngFiles = completed ? Directory.GetFiles(ImagesFolder).OrderBy(file => file,
                 StringComparer.Ordinal).ToArray() : new string[0];
 
             PdfDocument document = new PdfDocument();
 
             // After the JPEGs are deleted, every file still in the folder becomes one page, in
             // ordinal name order, which is page order.
-            foreach (var jpgPath in jpgFiles)
+            foreach (var pngPath in pngFiles)
             {
                 PdfPage page = document.AddPage();
                 XGraphics gfx = XGraphics.FromPdfPage(page);
-                XImage image = XImage.FromFile(jpgPath);
+                XImage image = XImage.FromFile(pngPath);
 
                 // Настроить размер страницы под изображение
                 page.Width = image.Width;
