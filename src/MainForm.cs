@@ -235,9 +235,8 @@ namespace pdf6in
                 image.Dispose();
             }
 
-            string outputPath = tbOutFile.Text;
             if (completed)
-                document.Save(outputPath);
+                document.Save(tbOutFile.Text);
 
             // Удаляем все png из ImagesFolder
             deleteFileOnPattern(ImagesFolder, "*.png");
@@ -305,10 +304,7 @@ namespace pdf6in
                 Directory.CreateDirectory(ImagesFolder);
             }
 
-            string inFilePath = tbInFile.Text;
-            string outDirectory = ImagesFolder;
-
-            ConvertAllPdfPagesToJpeg(inFilePath, outDirectory);
+            ConvertAllPdfPagesToJpeg(tbInFile.Text, ImagesFolder);
         }
 
         // Метод для паузы процесса
@@ -347,8 +343,7 @@ namespace pdf6in
             openFileDialog.Title = "Select a file to open";   // Заголовок диалога
             if (openFileDialog.ShowDialog() == DialogResult.OK)
             {
-                string filePath = openFileDialog.FileName;
-                tbInFile.Text = filePath; // Отображаем путь к выбранному файлу
+                tbInFile.Text = openFileDialog.FileName; // Отображаем путь к выбранному файлу
             }
         }
 
@@ -363,8 +358,7 @@ namespace pdf6in
 
             if (saveFileDialog.ShowDialog() == DialogResult.OK)
             {
-                string filePath = saveFileDialog.FileName;
-                tbOutFile.Text = filePath; // Отображаем путь к выбранному файлу
+                tbOutFile.Text = saveFileDialog.FileName; // Отображаем путь к выбранному файлу
             }
         }
 
